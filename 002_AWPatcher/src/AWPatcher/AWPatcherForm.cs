@@ -4,6 +4,7 @@ using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.Collections;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -19,7 +20,7 @@ namespace AWPatcher
 	{
 		#region Network IPs
 
-		private const string	PatchServerIP = "203.0.113.10";
+		private static readonly string	PatchServerIP = ConfigurationSettings.AppSettings["PatchServerIP"];
 		private const int	PatchServerPort = 6113;
 
 		#endregion
@@ -338,17 +339,30 @@ namespace AWPatcher
 
 			private void mafPictureBox_Click(object sender, System.EventArgs e)
 			{
-				System.Diagnostics.Process.Start( "http://www.patch-vendor.example" ); 
+				OpenAddress( "http://www.patch-vendor.example" ); 
 			}
 
 			private void mafLinkLabel_LinkClicked( object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
 			{
-				System.Diagnostics.Process.Start( "http://www.patch-vendor.example" ); 
+				OpenAddress( "http://www.patch-vendor.example" ); 
 			}
 
 			private void awLinkLabel_LinkClicked( object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e )
 			{
-				System.Diagnostics.Process.Start( "http://www.game-info.example" ); 
+				OpenAddress( "http://www.game-info.example" ); 
+			}
+
+			private static void OpenAddress( string address )
+			{
+				try
+				{
+					System.Diagnostics.Process.Start( address );
+				}
+				catch( Win32Exception )
+				{
+					// Mono 6.8 finds the desktop's URL opener but does not start it: start it by name
+					System.Diagnostics.Process.Start( "xdg-open", address );
+				}
 			}
 
 		#endregion
@@ -374,8 +388,18 @@ namespace AWPatcher
 							 WM_VSCROLL, SB_BOTTOM, 0 );
 			}
 
+			private delegate void AddDetailsTextDelegate( string actionName, float percent );
+
 			private void AddDetailsText( string actionName, float percent )
 			{
+				// called from the patch thread: run it on the window's thread, as Windows does with
+				// the text box's messages (under Mono its scrolling deadlocks on another thread)
+				if( this.InvokeRequired )
+				{
+					this.Invoke( new AddDetailsTextDelegate( AddDetailsText ), new object[] { actionName, percent } );
+					return;
+				}
+
 				foreach( string s in actionName.Split( "\n".ToCharArray() ) )
 				{
 					if( s.Length > 0 )
