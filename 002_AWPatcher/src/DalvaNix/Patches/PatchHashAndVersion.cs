@@ -55,11 +55,6 @@ namespace DalvaNix.Patches
 
 		public static bool operator ==(PatchHashAndVersion a, PatchHashAndVersion b)
 		{
-			if ( (object)a == null || (object)b == null )
-			{
-				return (object)a == (object)b;
-			}
-
 			if ( a.version.major != b.version.major || a.version.minor != b.version.minor || a.hash.Length != b.hash.Length )
 			{
 				return false;

@@ -19,7 +19,7 @@ namespace DalvaNix.Util
 		/// </summary>
 		public static void WriteNumberMostlySmallerThan255(BinaryWriter writer, int number)
 		{
-			if ( number >= 0 && number < 255 )
+			if ( number < 255 )
 			{
 				writer.Write((byte)number);
 			}
@@ -47,7 +47,7 @@ namespace DalvaNix.Util
 		/// </summary>
 		public static int GetLengthNumberMostlySmallerThan255(int number)
 		{
-			if ( number >= 0 && number < 255 )
+			if ( number < 255 )
 			{
 				return 1;
 			}
