@@ -49,8 +49,9 @@ namespace AWEditor
 					{
 						try
 						{
-							RegistryKey regarena = Registry.LocalMachine.CreateSubKey("Software\\ArenaWars");
+							RegistryKey regarena = Registry.LocalMachine.OpenSubKey("Software\\ArenaWars");
 							Directory.SetCurrentDirectory((string)regarena.GetValue("Install_Dir"));
+							regarena.Close();
 							found = File.Exists("ArenaWars.exe") && File.Exists("dalvaNix.dll") && File.Exists("dalvaNixHelper.dll");
 						}
 						catch

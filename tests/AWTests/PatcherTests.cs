@@ -3,6 +3,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
 using AWPatcher;
 using Xunit;
@@ -86,6 +89,36 @@ public class PatcherTests
 		finally
 		{
 			server.Kill();
+		}
+	}
+
+	[Fact]
+	public void ServerClosingBeforeTheWholeAnswerSaysSo()
+	{
+		Harness.LayOutGame();
+		// a server that sends another version, then announces a 1000 byte answer and closes after 2
+		TcpListener listener = new TcpListener(IPAddress.Loopback, 6113);
+		listener.Start();
+		new Thread(() =>
+		{
+			using (Socket client = listener.AcceptSocket())
+			{
+				byte[] version = new byte[25];
+				version[0] = 24;
+				client.Send(version);
+				client.Receive(new byte[64]);
+				client.Send(new byte[] { 255, 232, 3, 0, 0, 0, 1 });
+				client.Shutdown(SocketShutdown.Send);
+				client.Receive(new byte[64]);
+			}
+		}) { IsBackground = true }.Start();
+		try
+		{
+			Assert.True(Harness.Shows(Harness.Start(Harness.InstallPatcher(), "", Harness.Patches, Harness.Registry), "Error"));
+		}
+		finally
+		{
+			listener.Stop();
 		}
 	}
 

@@ -21,6 +21,16 @@ public class RuleTests
 	}
 
 	[Fact]
+	public void FolderEmailAndSplitRules()
+	{
+		Assert.True(StringHelper.IsDirectSubFolder("C:\\Games\\Maps", "C:\\Games"));
+		Assert.False(StringHelper.IsDirectSubFolder("C:\\GamesOld", "C:\\Games"));
+		StringHelper.CheckIfEmailIsValid("player@mail.example.co.uk");
+		Assert.Throws<System.ArgumentException>(() => StringHelper.CheckIfEmailIsValid("player@example."));
+		Assert.Equal(new[] { "a", "b c" }, StringHelper.SplitAndTrim(" a , b c ,  ,", ','));
+	}
+
+	[Fact]
 	public void HashAndVersionReadBackEqualAndDifferOnceAFileChanges()
 	{
 		Harness.LayOutGame();

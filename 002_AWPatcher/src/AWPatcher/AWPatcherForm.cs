@@ -682,6 +682,8 @@ namespace AWPatcher
 			/// </summary>
 			private void AutoPatch()
 			{
+				bool buttonsSetForError = false;
+
 				try
 				{
 					// no error ...
@@ -699,6 +701,7 @@ namespace AWPatcher
 
 						if( patcherForm != null )
 							patcherForm.Invalidate();
+						buttonsSetForError = true;
 						return;
 					}
 
@@ -710,9 +713,11 @@ namespace AWPatcher
 						this.AddDetailsText( "WARNING: " + this.gameDirTextBox.Text + "\\ArenaWars.exe does not exist, searching now Registry for directory! This patch program should be in \\Game\\Patches\\", 0.0f );
 
 						Microsoft.Win32.RegistryKey awkey =
-							Microsoft.Win32.Registry.LocalMachine.CreateSubKey( @"Software\ArenaWars" );
+							Microsoft.Win32.Registry.LocalMachine.OpenSubKey( @"Software\ArenaWars" );
 
-						string awInstallDir = (string) awkey.GetValue( "Install_Dir" );
+						string awInstallDir = ( awkey == null ) ? null : (string) awkey.GetValue( "Install_Dir" );
+						if( awkey != null )
+							awkey.Close();
 
 						if( File.Exists( awInstallDir + "\\ArenaWars.exe" ) )
 							this.gameDirTextBox.Text = awInstallDir;
@@ -728,6 +733,7 @@ namespace AWPatcher
 							if( patcherForm != null )
 								patcherForm.Invalidate();
 
+							buttonsSetForError = true;
 							return;
 						}
 
@@ -835,7 +841,10 @@ namespace AWPatcher
 							// more packets?
 							while( receivedBytes < length + StreamHelper.GetLengthNumberMostlySmallerThan255( length ) )
 							{
-								receivedBytes += socket.Receive( buffer, receivedBytes, (buffer.Length - receivedBytes), SocketFlags.None );
+								int receivedNow = socket.Receive( buffer, receivedBytes, (buffer.Length - receivedBytes), SocketFlags.None );
+								if( receivedNow == 0 )
+									throw new IOException( "Connection closed after " + receivedBytes + " bytes, before the whole answer was received." );
+								receivedBytes += receivedNow;
 
 								AddDetailsText( "Received data: " + receivedBytes + " bytes", 0.8f );
 							}
@@ -932,9 +941,12 @@ namespace AWPatcher
 				}
 				finally 
 				{ 
-					// reenable them
-					selectDirAndPatchesButton.Enabled = true;
-					startButton.Enabled = true;
+					// reenable them, unless an early return has just set them for its error
+					if( !buttonsSetForError )
+					{
+						selectDirAndPatchesButton.Enabled = true;
+						startButton.Enabled = true;
+					}
 
 				}
 
@@ -1016,11 +1028,14 @@ namespace AWPatcher
 					{
 						FileStream f = File.Open ( gameDirTextBox.Text + "\\ArenaWars.exe", FileMode.Open, FileAccess.ReadWrite );
 						f.Close();
+						break;
 					}
 					catch( Exception e )
 					{
 						// locked
 						this.AddDetailsText( gameDirTextBox.Text + "\\ArenaWars.exe is not closed, game seems still be running.\nWaiting for file to be released! Error: " + e.Message, currentPercent );
+						if( i == 19 )
+							throw;
 						System.Threading.Thread.Sleep( 500 );
 					}
 

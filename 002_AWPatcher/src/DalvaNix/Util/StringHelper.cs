@@ -21,8 +21,9 @@ namespace DalvaNix.Util
 		{
 			get
 			{
-				// Minute and second are read from two separate calls to DateTime.Now.
-				return "[" + DateTime.Now.Minute.ToString("00") + ":" + DateTime.Now.Second.ToString("00") + "] ";
+				// Minute and second come from one read of the clock.
+				DateTime now = DateTime.Now;
+				return "[" + now.Minute.ToString("00") + ":" + now.Second.ToString("00") + "] ";
 			}
 		}
 
@@ -140,7 +141,7 @@ namespace DalvaNix.Util
 
 		public static string TryToUseRelativePath(string fullPath)
 		{
-			if ( fullPath.StartsWith(Application.StartupPath) )
+			if ( fullPath.StartsWith(Application.StartupPath + "\\") )
 			{
 				// The +1 also drops the separator after the startup path.
 				return fullPath.Remove(0, Application.StartupPath.Length+1);
@@ -153,7 +154,7 @@ namespace DalvaNix.Util
 
 		public static bool IsDirectSubFolder(string subFolder, string mainFolder)
 		{
-			if ( subFolder.StartsWith(mainFolder) )
+			if ( subFolder.StartsWith(mainFolder + "\\") )
 			{
 				// A folder equal to mainFolder is not its own sub folder.
 				if ( subFolder.Length < mainFolder.Length+1 )
@@ -253,12 +254,10 @@ namespace DalvaNix.Util
 
 			for ( i = 0 ; i < a.Length ; i++ )
 			{
-				// ind2 is not reset for each j, so after a run matches, later positions of b are
-				// compared against the rest of a from where that run stopped.
-				ind2 = i;
-
 				for ( j = 0 ; j < b.Length ; j++ )
 				{
+					// Each run is compared from a[i] and b[j].
+					ind2 = i;
 					k=j;
 
 					// Each matching run starting at a[i], b[j] adds 1+4+9+..., so one shared run
@@ -327,7 +326,7 @@ namespace DalvaNix.Util
 
 			tokens = afterAt.Split(new char[] { '.' } );
 
-			if ( tokens.Length != 2 || tokens[0].Length == 0 || tokens[1].Length == 0 )
+			if ( tokens.Length < 2 || tokens[0].Length == 0 || tokens[tokens.Length-1].Length == 0 )
 			{
 				throw new ArgumentException("Email's domain is not valid");
 			}
@@ -613,9 +612,9 @@ namespace DalvaNix.Util
 
 			foreach ( string single in all )
 			{
-				if ( single.Length > 0 )
+				if ( single.Trim().Length > 0 )
 				{
-					al.Add(single);
+					al.Add(single.Trim());
 				}
 			}
 
