@@ -40,10 +40,10 @@ namespace AWPatcher
 			private const int SB_BOTTOM = 7;
 
 			[ DllImport( "user32.dll" ) ]
-			private static extern int SendMessage( int _WindowHandler, int _WM_USER, int _data, int _id ); 
+			private static extern int SendMessage( int windowHandle, int message, int wParam, int lParam ); 
 
 			// delegates for mafupdate.dll
-			private delegate void StatusCallbackDelegate( string filename, int progress1, int progress2 );
+			private delegate void StatusCallbackDelegate( string filename, int fileProgress, int totalProgress );
 			private delegate bool MessageCallbackDelegate( string message, bool queryAbort );
 
 			[ DllImport( "mafupdate.dll", CallingConvention = CallingConvention.StdCall)]
