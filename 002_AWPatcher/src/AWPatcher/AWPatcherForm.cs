@@ -853,7 +853,7 @@ namespace AWPatcher
 
 							numberOfUpdateFiles = binReader.ReadByte();
 
-							AddDetailsText( "Received " + numberOfUpdateFiles + " files (" + (int) receivedBytes + " bytes), extracting now ...", 0.8f );
+							AddDetailsText( "Received " + numberOfUpdateFiles + " files (" + receivedBytes + " bytes), extracting now ...", 0.8f );
 
 							for( int i = 0; i < numberOfUpdateFiles; ++i )
 							{
@@ -869,7 +869,7 @@ namespace AWPatcher
 									throw new IOException( "Invalid patch file name received: " + filename );
 
 								FileStream outFile = File.Create ( filename );
-								outFile.Write ( fileout, 0, (int) filesize );
+								outFile.Write ( fileout, 0, filesize );
 								outFile.Close();
 
 								updatePatches.Add ( new Patch ( thisClient.version, serverVersion.version, filename, new MemoryStream(fileout) ) );
@@ -977,7 +977,7 @@ namespace AWPatcher
 
 				// decompress it (poor comment)
 				ZipInputStream zipStream = new ZipInputStream( p.dataStream );
-				int blockLength = 4096; // de facto read length
+				int blockLength = MaxReadBlockLength; // de facto read length
 				byte [] data = new byte [ blockLength ];
 
 				MemoryStream patchDataStream = new MemoryStream();
