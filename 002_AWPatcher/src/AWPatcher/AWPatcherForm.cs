@@ -579,69 +579,59 @@ namespace AWPatcher
 
 					message = cleanMessage;
 
+					if( queryAbort == true )
 					{
+						patcherForm.AddDetailsText( "Fatal error happend while patching: " + message + "Can't continue!", patcherForm.currentPercent );
+						fatalPatchError = message;
+					}
+					else if( message.StartsWith ( "Add File Patch" ) )
+					{
+						errorsHaveOccured = preErrorsHaveOccured;
+					}
+					else if( message.StartsWith ( "Delete File Patch" ) ||
+							 message.StartsWith ( "Modify File Patch" ) )
+					{
+						patcherForm.AddDetailsText( "Fatal error happend while patching: " + message + "Please delete/modify the file yourself! Run the patcher again then.", patcherForm.currentPercent );
+
+						string file = message.ToLower();
+
+						// hehe, shity hack ...
+						if( file.IndexOf ( "languages" ) > 0 ||
+							file.IndexOf ( "speech" ) > 0 ||
+							file.IndexOf ( "wav" ) > 0 ||
+							file.IndexOf ( "png" ) > 0 ||
+							file.IndexOf ( "jpg" ) > 0 ||
+							file.IndexOf ( "data" ) > 0 ||
+							file.IndexOf ( "awmap" ) > 0 ||
+							file.IndexOf ( "awreplay" ) > 0 )
 						{
+							patcherForm.AddDetailsText( "The patcher determinated Arena Wars will run fine even without updating this file ...", patcherForm.currentPercent );
+
+							errorsHaveOccured = preErrorsHaveOccured;
+						}
+						else
+							fatalPatchError = "Error while patching";
+					}
+					else
+					{
+						patcherForm.AddDetailsText( "Error happend while patching: " + message, patcherForm.currentPercent );
+
+						// give the user a chance to cancel or just continue later or
+						if( ignorePatchingErrors == false )
+						{
+							DialogResult result = MessageBox.Show( patcherForm, "Error happend while patching, press Abort to quit, Retry to continue anyway\nor Ignore to ignore all further errors like this." +
+								"\nError: " + message,
+								"Error while patching", MessageBoxButtons.AbortRetryIgnore);
+
+							if( result == DialogResult.Abort )
 							{
-					    
-								if( queryAbort == true )
-								{
-									patcherForm.AddDetailsText( "Fatal error happend while patching: " + message + "Can't continue!", patcherForm.currentPercent );
-									fatalPatchError = message;
-								}
-								else if( message.StartsWith ( "Add File Patch" ) )
-								{
-									errorsHaveOccured = preErrorsHaveOccured;
-								}
-								else if( message.StartsWith ( "Delete File Patch" ) ||
-										 message.StartsWith ( "Modify File Patch" ) )
-								{
-									patcherForm.AddDetailsText( "Fatal error happend while patching: " + message + "Please delete/modify the file yourself! Run the patcher again then.", patcherForm.currentPercent );
-
-									string file = message.ToLower();
-
-									// hehe, shity hack ...
-									if( file.IndexOf ( "languages" ) > 0 ||
-										file.IndexOf ( "speech" ) > 0 ||
-										file.IndexOf ( "wav" ) > 0 ||
-										file.IndexOf ( "png" ) > 0 ||
-										file.IndexOf ( "jpg" ) > 0 ||
-										file.IndexOf ( "data" ) > 0 ||
-										file.IndexOf ( "awmap" ) > 0 ||
-										file.IndexOf ( "awreplay" ) > 0 )
-									{
-										patcherForm.AddDetailsText( "The patcher determinated Arena Wars will run fine even without updating this file ...", patcherForm.currentPercent );
-
-										errorsHaveOccured = preErrorsHaveOccured;
-									}
-									else
-										fatalPatchError = "Error while patching";
-								}
-								else
-								{
-									patcherForm.AddDetailsText( "Error happend while patching: " + message, patcherForm.currentPercent );
-
-									// give the user a chance to cancel or just continue later or
-									if( ignorePatchingErrors == false )
-									{
-										DialogResult result = MessageBox.Show( patcherForm, "Error happend while patching, press Abort to quit, Retry to continue anyway\nor Ignore to ignore all further errors like this." +
-											"\nError: " + message,
-											"Error while patching", MessageBoxButtons.AbortRetryIgnore);
-
-										if( result == DialogResult.Abort )
-										{
-											fatalPatchError = "Patching was aborted";
-											return true;
-										}
-										else if( result == DialogResult.Ignore )
-											ignorePatchingErrors = true;
-
-									}
-								}
-
+								fatalPatchError = "Patching was aborted";
+								return true;
 							}
+							else if( result == DialogResult.Ignore )
+								ignorePatchingErrors = true;
 
 						}
-
 					}
 
 				}
