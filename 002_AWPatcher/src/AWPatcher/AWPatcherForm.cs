@@ -1071,7 +1071,7 @@ namespace AWPatcher
 				int blockLength = MaxReadBlockLength; // de facto read length
 				byte [] data = new byte [ blockLength ];
 
-                String gameLatestPath = this.gameDirTextBox.Text ;
+				String gameDirectory = this.gameDirTextBox.Text;
 				ZipEntry entry = null;
 
 				// loop and decompress the zip archive from MemoryStream to MemoryStream
@@ -1101,8 +1101,8 @@ namespace AWPatcher
 							try
 							{
 								// now write stream to file
-								string targetPath = gameLatestPath + "\\" + entry.Name;
-								if( !IsInsideFolder( gameLatestPath + "\\", targetPath ) )
+								string targetPath = gameDirectory + "\\" + entry.Name;
+								if( !IsInsideFolder( gameDirectory + "\\", targetPath ) )
 									throw new IOException( "Invalid file name in update archive: " + entry.Name );
 
 								FileStream outFile = new FileStream( targetPath, FileMode.Create, FileAccess.Write );

@@ -591,17 +591,17 @@ namespace DalvaNix.Util
 		/// <returns>DEU for example.</returns>
 		public static string GetCountry3LetterName()
 		{
-			string b = CultureInfo.CurrentCulture.ThreeLetterISOLanguageName;
-			string a = CultureInfo.CurrentCulture.EnglishName;
+			string threeLetterName = CultureInfo.CurrentCulture.ThreeLetterISOLanguageName;
+			string englishName = CultureInfo.CurrentCulture.EnglishName;
 
 			// Only English (United States) gets a country code; every other culture returns its
 			// three letter language name.
-			if ( String.Compare(a, "English (United States)", true) == 0 )
+			if ( String.Compare(englishName, "English (United States)", true) == 0 )
 			{
-				b = "USA";
+				threeLetterName = "USA";
 			}
 
-			return b;
+			return threeLetterName;
 		}
 
 		public static string[] SplitAndTrim(string text, char seperator)
