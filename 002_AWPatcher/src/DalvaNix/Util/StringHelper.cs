@@ -428,7 +428,7 @@ namespace DalvaNix.Util
 					// "abcdefg" with 3 gives "abc def g".
 					for ( int i = 0 ; i < word.Length/maxLength ; i++ )
 					{
-						newString = newString+word.Substring((i)*maxLength, maxLength)+' ';
+						newString = newString+word.Substring(i*maxLength, maxLength)+' ';
 					}
 
 					if ( word.Length%maxLength > 0 )
